@@ -38,7 +38,7 @@ namespace devextreme_chunkUploadingCore
 
             string applicationPassword = _config.GetValue<string>("Jwt:secretKey");
             string pfxName = _config.GetValue<string>("pfxName");
-            string pfxFilepath = _config.GetValue<string>("applicationDir") + "\\" + pfxName;
+            string pfxFilepath = System.IO.Path.Combine(_config.GetValue<string>("applicationDir"), pfxName);
             X509KeyStorageFlags keyStorageFlags = X509KeyStorageFlags.Exportable;
             X509Certificate2 cert = new X509Certificate2(pfxFilepath, applicationPassword, keyStorageFlags);
             RSA rsa = cert.GetRSAPublicKey();

@@ -75,7 +75,7 @@ namespace devextreme_chunkUploadingCore.Controllers
                         }
 
                         //File already uploaded??
-                        if (System.IO.File.Exists(uploadDirectory + "\\" + metaData.FileName))
+                        if (System.IO.File.Exists(Path.Combine(uploadDirectory, metaData.FileName)))
                         {
                             return BadRequest(new { Success = false, Message = "File is already exists." });
                         }
@@ -199,7 +199,7 @@ namespace devextreme_chunkUploadingCore.Controllers
 
                 string applicationPassword = _config.GetValue<string>("Jwt:secretKey");
                 string pfxName = _config.GetValue<string>("pfxName");
-                string pfxFilepath = _config.GetValue<string>("applicationDir") + "\\" + pfxName;
+                string pfxFilepath = Path.Combine(_config.GetValue<string>("applicationDir"), pfxName);
                 X509KeyStorageFlags keyStorageFlags = X509KeyStorageFlags.Exportable;
 
                 X509Certificate2 cert = new X509Certificate2(pfxFilepath, applicationPassword, keyStorageFlags);
