@@ -22,7 +22,7 @@ namespace devextreme_chunkUploadingCore.Controllers
     {
         private readonly IHostingEnvironment _hostingEnvironment;
         private readonly IConfiguration _config;
-        private int logfileFois;
+        private static int logfileFois;
         public FileUploaderController(IHostingEnvironment hostingEnvironment, IConfiguration config)
         {
             _hostingEnvironment = hostingEnvironment;
